@@ -87,7 +87,7 @@ namespace Autodesk.Revit.DB
 
         private double Value(BuiltInParameter id) => get_Parameter(id)?.AsDouble() ?? 0;
 
-        /// <summary>Те саме ребро або ребро з тією самою кривою (з іншого прочитання геометрії).</summary>
+        /// <summary>Те саме ребро або ребро з тією самою кривою.</summary>
         private static bool Same(Edge a, Edge b)
         {
             Curve p = a.AsCurve(), q = b.AsCurve();
@@ -97,7 +97,7 @@ namespace Autodesk.Revit.DB
 
     public static class ElementTransformUtils
     {
-        /// <summary>Повертає елемент на angle навколо axis (за правилом правої руки щодо її напрямку); стенд-ін повертає конектори.</summary>
+        /// <summary>Повертає елемент на angle навколо axis (права рука); стенд-ін повертає конектори.</summary>
         public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle)
         {
             if (document == null || elementToRotate == null || axis == null) throw new ArgumentNullException(document == null ? nameof(document) : elementToRotate == null ? nameof(elementToRotate) : nameof(axis));

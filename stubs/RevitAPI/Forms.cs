@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
             _visibility = visibility.Copy();
         }
 
-        /// <summary>Тіло з теперішніх кривих форми; порожньо, якщо на цьому рівні деталізації форма схована.</summary>
+        /// <summary>Тіло з теперішніх кривих; порожньо, якщо на цьому рівні деталізації форма схована.</summary>
         public override GeometryElement get_Geometry(Options options)
         {
             options = options ?? new Options();
@@ -60,8 +60,6 @@ namespace Autodesk.Revit.DB
             Solid solid = MakeSolid();
             return new GeometryElement(new GeometryObject[] { options.ComputeReferences ? solid.WithReferences(Id) : solid });
         }
-
-        public override BoundingBoxXYZ get_BoundingBox(View view) => MakeSolid().GetBoundingBox();
 
         internal abstract Solid MakeSolid();
     }
@@ -134,7 +132,7 @@ namespace Autodesk.Revit.DB
         public Curve GeometryCurve { get; }
         public SketchPlane SketchPlane { get; }
 
-        /// <summary>Чи лежить other у тій самій площині й чи має з цією кривою спільний відтинок ненульової довжини.</summary>
+        /// <summary>Чи має other у тій самій площині спільний з цією кривою відтинок.</summary>
         internal bool Overlaps(Curve other, Plane plane)
         {
             Plane mine = SketchPlane.GetPlane();
@@ -146,7 +144,7 @@ namespace Autodesk.Revit.DB
                 double t0 = off.DotProduct(d), t1 = (b.GetEndPoint(1) - a.Origin).DotProduct(d);
                 return Math.Min(a.Length, Math.Max(t0, t1)) - Math.Max(0, Math.Min(t0, t1)) > 1e-6;
             }
-            // Інші пари: два сусідні зразки другої кривої й точка між ними лежать на першій.
+            // Інакше: два сусідні зразки other і точка між ними лежать на цій кривій.
             Func<double, bool> on = t => GeometryCurve.Project(other.At(t)).Distance < 1e-6;
             return Enumerable.Range(0, 64).Any(i => on(i / 64.0) && on((i + 0.5) / 64) && on((i + 1) / 64.0));
         }
@@ -179,7 +177,7 @@ namespace Autodesk.Revit.DB
         public IList<GeometryObject> GetGeometricalObjects() => _objects.ToList();
     }
 
-    /// <summary>Тіло з многокутників: замкнена й узгоджено орієнтована сітка дає Solid, інша — Mesh (або нічого).</summary>
+    /// <summary>Замкнена, узгоджено орієнтована сітка дає Solid, інша — Mesh (або нічого).</summary>
     public class TessellatedShapeBuilder
     {
         private readonly List<List<XYZ>> _faces = new List<List<XYZ>>();
@@ -227,7 +225,7 @@ namespace Autodesk.Revit.DB
 
         public TessellatedShapeBuilderResult GetBuildResult() => _result ?? throw new RevitInvalid("Build ще не викликано");
 
-        /// <summary>Кожне ребро мають рівно дві грані, що проходять його в протилежних напрямках.</summary>
+        /// <summary>Кожне ребро — у двох гранях, у протилежних напрямках.</summary>
         private static bool Closed(List<List<int>> faces)
         {
             var directed = new Dictionary<Tuple<int, int>, int>();
@@ -241,7 +239,7 @@ namespace Autodesk.Revit.DB
             return directed.All(e => e.Value == 1 && directed.ContainsKey(Tuple.Create(e.Key.Item2, e.Key.Item1)));
         }
 
-        /// <summary>Обсяг за теоремою Остроградського–Гаусса; від'ємний — грані перевертаються, щоб нормалі дивилися назовні.</summary>
+        /// <summary>Обсяг за Остроградським–Гауссом; від'ємний — грані перевертаються назовні.</summary>
         private static Solid MakeSolid(List<XYZ> v, List<List<int>> faces)
         {
             double volume = faces.Sum(f => Enumerable.Range(1, f.Count - 2).Sum(i => v[f[0]].DotProduct(v[f[i]].CrossProduct(v[f[i + 1]])))) / 6;
@@ -266,7 +264,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>Замкнені петлі профілю в площині ескізу: площі, центри ваги, вкладеність (парна глибина — контур, непарна — отвір).</summary>
+    /// <summary>Петлі профілю: площі, центри ваги, вкладеність (парна глибина — контур, непарна — отвір).</summary>
     internal sealed class Profile
     {
         private readonly Plane _plane;
@@ -333,7 +331,7 @@ namespace Autodesk.Revit.DB
             return new Solid(faces, Area * (hi - lo));
         }
 
-        /// <summary>Грань на кожну криву профілю (відрізок поперек осі — плоска), торці, якщо кут менший за 2π; обсяг — за Паппом–Гульдіном.</summary>
+        /// <summary>Грань на кожну криву (відрізок поперек осі — плоска), торці при куті до 2π; обсяг — за Паппом–Гульдіном.</summary>
         internal Solid Revolve(Line axis, double startAngle, double endAngle)
         {
             XYZ k = axis.Direction, o = axis.Origin;
@@ -371,7 +369,7 @@ namespace Autodesk.Revit.DB
             XYZ g = Centroid;
             if (!full)
             {
-                // m — напрямок обертання в площині профілю: початковий торець дивиться проти нього, кінцевий — за ним.
+                // m — напрямок обертання: початковий торець дивиться проти нього, кінцевий — за ним.
                 XYZ m = k.CrossProduct(g - foot(g)).Normalize();
                 foreach (List<int> cap in Caps())
                 {

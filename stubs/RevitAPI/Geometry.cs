@@ -38,7 +38,6 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public bool IsZeroLength() => GetLength() < 1e-12;
 
-        /// <summary>Одиничний вектор того самого напрямку; нульовий лишається нульовим.</summary>
         public XYZ Normalize() => IsZeroLength() ? Zero : this / GetLength();
 
         public bool IsAlmostEqualTo(XYZ other) => IsAlmostEqualTo(other, 1e-9);
@@ -63,7 +62,7 @@ namespace Autodesk.Revit.DB
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
 
-        /// <summary>Обернене: рядки оберненої матриці — векторні добутки стовпців, поділені на визначник.</summary>
+        /// <summary>Рядки оберненої матриці — векторні добутки стовпців / визначник.</summary>
         public Transform Inverse
         {
             get
@@ -84,7 +83,7 @@ namespace Autodesk.Revit.DB
 
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
-        /// <summary>Поворот на angle (за правилом правої руки навколо axis) довкола прямої через point; формула Родрігеса.</summary>
+        /// <summary>Поворот на angle навколо axis (права рука) довкола point; формула Родрігеса.</summary>
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
         {
             XYZ k = axis.Normalize();
@@ -115,10 +114,9 @@ namespace Autodesk.Revit.DB
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) =>
             normal.IsZeroLength() ? throw new RevitArgument("нормаль площини нульова") : new Plane(origin, normal.Normalize());
 
-        /// <summary>Відстань точки від площини зі знаком (додатна з боку нормалі).</summary>
         internal double SignedDistance(XYZ p) => (p - Origin).DotProduct(Normal);
 
-        /// <summary>Напрямок X площини з нормаллю n: для ±Z — світова X, інакше Z × n.</summary>
+        /// <summary>XVec для нормалі n: для ±Z — світова X, інакше Z × n.</summary>
         internal static XYZ AnyPerpendicular(XYZ n) => Math.Abs(n.Z) > 1 - 1e-9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(n).Normalize();
     }
 
@@ -169,7 +167,7 @@ namespace Autodesk.Revit.DB
         public override double Length => _start.DistanceTo(_end);
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : index == 1 ? _end : throw new ArgumentOutOfRangeException(nameof(index));
 
-        /// <summary>Параметр — відстань від початку (0…Length); проєкція не виходить за кінці.</summary>
+        /// <summary>Параметр — відстань від початку; проєкція не виходить за кінці.</summary>
         public override IntersectionResult Project(XYZ point)
         {
             double t = Math.Max(0, Math.Min(Length, (point - _start).DotProduct(Direction)));
@@ -211,7 +209,7 @@ namespace Autodesk.Revit.DB
         internal double EndAngle { get; }
         internal double Sweep => EndAngle - StartAngle;
 
-        /// <summary>Дуга від end0 через pointOnArc до end1 (центр — центр описаного кола трьох точок).</summary>
+        /// <summary>Дуга від end0 через pointOnArc до end1.</summary>
         public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
         {
             XYZ u = end1 - end0, w = pointOnArc - end0, uw = u.CrossProduct(w);
@@ -227,7 +225,7 @@ namespace Autodesk.Revit.DB
 
         public override XYZ GetEndPoint(int index) => index == 0 ? Point(StartAngle) : index == 1 ? Point(EndAngle) : throw new ArgumentOutOfRangeException(nameof(index));
 
-        /// <summary>Параметр — кут; точка, що проєктується поза дугу, дає ближчий кінець.</summary>
+        /// <summary>Параметр — кут; поза дугою — ближчий кінець.</summary>
         public override IntersectionResult Project(XYZ point)
         {
             XYZ q = point - Center;
@@ -238,7 +236,6 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult(on, a, on.DistanceTo(point));
         }
 
-        /// <summary>Перетворення вважається подібністю: масштаб — з образу XDirection.</summary>
         public override Curve CreateTransformed(Transform transform)
         {
             XYZ x = transform.OfVector(XDirection), y = transform.OfVector(YDirection);
@@ -257,7 +254,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>Основа масивів API (CurveArray, EdgeArray…): Size, індексатор, Append, перебір.</summary>
+    /// <summary>Основа масивів API (CurveArray, EdgeArray…).</summary>
     public abstract class ApiArray<T> : IEnumerable<T>
     {
         private readonly List<T> _items = new List<T>();
@@ -274,12 +271,12 @@ namespace Autodesk.Revit.DB
     public class CurveArray : ApiArray<Curve> { }
     public class CurveArrArray : ApiArray<CurveArray> { }
 
-    /// <summary>Площі й центри ваги петель у площині (дуги — точно) і належність точки многокутнику.</summary>
+    /// <summary>Площі й центри ваги петель (дуги — точно), точка в многокутнику.</summary>
     internal static class Areas
     {
         /// <summary>
         /// Площа петлі зі знаком (додатна проти годинникової стрілки, дивлячись з xv × yv) і її центр ваги.
-        /// Криві петлі можуть іти в будь-якому напрямку (ребра граней спільні з сусідами): обхід іде ланцюжком.
+        /// Ребра граней спільні з сусідами й ідуть як завгодно: обхід іде ланцюжком.
         /// </summary>
         internal static double Loop(IEnumerable<Curve> loop, XYZ origin, XYZ xv, XYZ yv, out XYZ centroid)
         {
@@ -312,7 +309,7 @@ namespace Autodesk.Revit.DB
             return area;
         }
 
-        /// <summary>Чи лежить точка всередині многокутника, обидва спроєктовані на площину (xv, yv).</summary>
+        /// <summary>Чи лежить p у многокутнику (у проєкції на xv, yv).</summary>
         internal static bool Inside(XYZ p, IList<XYZ> polygon, XYZ xv, XYZ yv)
         {
             bool inside = false;

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>Вкладена геометрія екземпляра, уже поставлена на місце тим, хто її створив.</summary>
+    /// <summary>Геометрія екземпляра, уже поставлена на місце.</summary>
     public class GeometryInstance : GeometryObject
     {
         private readonly GeometryElement _placed;
@@ -75,7 +75,7 @@ namespace Autodesk.Revit.DB
     /// <summary>Грань: петлі ребер і (для кривих граней) точки поверхні для тріангуляції.</summary>
     public abstract class Face : GeometryObject
     {
-        /// <summary>Точки поверхні за кількістю кроків на повне коло; null — досить меж (плоска грань).</summary>
+        /// <summary>Точки поверхні за кроками на коло; null — досить меж.</summary>
         private readonly Func<int, IEnumerable<XYZ>> _surface;
 
         internal Face(IEnumerable<IEnumerable<Edge>> loops, Func<int, IEnumerable<XYZ>> surface)
@@ -87,7 +87,7 @@ namespace Autodesk.Revit.DB
         public EdgeArrayArray EdgeLoops { get; }
         public Reference Reference { get; private set; }
 
-        /// <summary>Вершини на грані: точки меж (дуги тим густіше, що ближче levelOfDetail до 1) і точки поверхні.</summary>
+        /// <summary>Точки меж (дуги тим густіше, що ближче levelOfDetail до 1) і поверхні.</summary>
         public Mesh Triangulate(double levelOfDetail)
         {
             int perCircle = 24 + (int)(96 * Math.Max(0, Math.Min(1, levelOfDetail)));
@@ -146,7 +146,7 @@ namespace Autodesk.Revit.DB
         public EdgeArray Edges => new EdgeArray(_faces.SelectMany(f => f.EdgeLoops).SelectMany(l => l).Distinct());
         public double Volume { get; }
 
-        /// <summary>Власна осьова обгортка: вершини тріангуляції граней і крайні точки дугових ребер уздовж осей.</summary>
+        /// <summary>Осьова обгортка: вершини тріангуляції граней і крайні точки дугових ребер.</summary>
         public BoundingBoxXYZ GetBoundingBox()
         {
             List<XYZ> points = _faces.SelectMany(f => f.Triangulate(1.0).Vertices).ToList();
