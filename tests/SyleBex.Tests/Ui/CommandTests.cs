@@ -1,10 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using SyleBex.RevitAddin;
 using Xunit;
-using RevitApp = Autodesk.Revit.ApplicationServices.Application;
 
 namespace SyleBex.Tests.Ui
 {
@@ -12,15 +13,13 @@ namespace SyleBex.Tests.Ui
     [Collection("Ui")]
     public class CommandTests : IDisposable
     {
-        private readonly string temp = Directory.CreateDirectory(
-            Path.Combine(Path.GetTempPath(), "sylebex-ui-" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly string temp = Support.TempDir();
 
         public void Dispose() => Directory.Delete(temp, true);
 
         private static Result Run(IExternalCommand command)
         {
-            string templates = Path.Combine(Path.GetDirectoryName(typeof(RevitApp).Assembly.Location), "Templates");
-            var data = new ExternalCommandData(new UIApplication(new RevitApp("2024", "24.0.0.0", templates)));
+            var data = new ExternalCommandData(new UIApplication(Support.NewApp()));
             string message = "";
             return command.Execute(data, ref message, new ElementSet());
         }
@@ -51,6 +50,52 @@ namespace SyleBex.Tests.Ui
             answers.AssertAllAnswered();
             Assert.Contains("немає жодного рецепта", Assert.Single(answers.Texts));
             Assert.False(Directory.Exists(Path.Combine(temp, BuildFolderCommand.ResultFolder)));
+        }
+   
+        [Theory]
+        [InlineData("{}", "Сімейство не зібрано")]
+        [InlineData(null, "Сімейство зібрано")]
+        public void BuildFromFile_BuildsIntoChosenFolder_AndSummarises(string recipeText, string instruction)
+        {
+            string recipe = recipeText == null ? Support.Write(Support.Sample(), temp) : Path.Combine(temp, "broken.json");
+            if (recipeText != null) File.WriteAllText(recipe, recipeText);
+            string output = Directory.CreateDirectory(Path.Combine(temp, "out")).FullName;
+            using var answers = new DialogAnswers(DialogAnswers.File(recipe), DialogAnswers.Folder(output), DialogAnswers.Ok);
+
+            // Збій збірки доходить до користувача лише діалогом, команда — Succeeded.
+            Assert.Equal(Result.Succeeded, Run(new BuildFromFileCommand()));
+            answers.AssertAllAnswered();
+            string[] text = Assert.Single(answers.Texts).Split('\n');
+            Assert.Equal(instruction, text[0]);
+            string[] rfa = Directory.GetFiles(output, "*.rfa", SearchOption.AllDirectories);
+            Assert.Equal(recipeText == null ? 1 : 0, rfa.Length);
+            if (rfa.Length == 1) Assert.Contains("Файл: " + rfa[0], text);
+        }
+
+        [Fact]
+        public void BuildFolder_BuildsEachRecipe_AndPacksZipOnDesktop()
+        {
+            Support.Write(Support.Sample(), temp, "a.json");
+            File.WriteAllText(Path.Combine(temp, "b.json"), "{}");
+            string desktop = Directory.CreateDirectory(Path.Combine(temp, "Desktop")).FullName;
+            // Mono reads the Desktop folder from XDG_DESKTOP_DIR on every call.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
+            try
+            {
+                using var answers = new DialogAnswers(DialogAnswers.Folder(temp), DialogAnswers.Ok);
+                Assert.Equal(Result.Succeeded, Run(new BuildFolderCommand()));
+                answers.AssertAllAnswered();
+                string[] text = Assert.Single(answers.Texts).Split('\n');
+                Assert.Equal("Зібрано 1 з 2", text[0]);
+                Assert.StartsWith("a.json: зібрано", text[1]);
+                Assert.StartsWith("b.json: ", text[2]);
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", null); }
+
+            using ZipArchive zip = ZipFile.OpenRead(Path.Combine(desktop, BuildFolderCommand.ResultZip));
+            string[] packed = Directory.GetFiles(Path.Combine(temp, BuildFolderCommand.ResultFolder), "*", SearchOption.AllDirectories);
+            Assert.Contains(packed, f => f.EndsWith(".rfa"));
+            Assert.Equal(packed.Length, zip.Entries.Count(e => e.Length > 0));
         }
     }
 }
