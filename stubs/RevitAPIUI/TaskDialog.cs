@@ -76,6 +76,7 @@ namespace Autodesk.Revit.UI
         {
             Name = name,
             Text = text ?? "",
+            Visible = !string.IsNullOrEmpty(text),
             AutoSize = true,
             MaximumSize = new Size(640, 0),
             Margin = new Padding(0, 0, 0, 12),

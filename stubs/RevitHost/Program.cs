@@ -52,7 +52,7 @@ namespace RevitHost
                 Width = 720,
                 Height = 260,
             };
-            var tips = new ToolTip { AutoPopDelay = 30000 };
+            var tips = new ToolTip { AutoPopDelay = 30000, ShowAlways = true };
             var status = new Label { Name = "Status", Dock = DockStyle.Bottom, Height = 22, Text = "Готово" };
             var tabsControl = new TabControl { Dock = DockStyle.Fill };
             foreach (string tab in ribbon.GetRibbonTabNames())

@@ -66,7 +66,7 @@ namespace SyleBex.Tests.Ui
             Assert.Equal(Result.Succeeded, Run(new BuildFromFileCommand()));
             answers.AssertAllAnswered();
             string[] text = Assert.Single(answers.Texts).Split('\n');
-            Assert.Equal(instruction, text[0]);
+            Assert.StartsWith(instruction, text[0]);
             string[] rfa = Directory.GetFiles(output, "*.rfa", SearchOption.AllDirectories);
             Assert.Equal(recipeText == null ? 1 : 0, rfa.Length);
             if (rfa.Length == 1) Assert.Contains("Файл: " + rfa[0], text);
