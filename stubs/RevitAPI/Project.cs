@@ -80,9 +80,10 @@ namespace Autodesk.Revit.DB
             if (!IsFamilyDocument) throw new RevitInvalid("ця заміна Revit зберігає лише сімейства");
             if (File.Exists(filepath) && !(options?.OverwriteExistingFile ?? false))
                 throw new RevitInvalid("файл «" + filepath + "» уже є");
-            File.WriteAllText(filepath, FamilyFile.Write(this), new UTF8Encoding(false));
-            PathName = filepath;
+            // Сімейство зветься за своїм файлом.
             Title = Path.GetFileNameWithoutExtension(filepath);
+            PathName = filepath;
+            File.WriteAllText(filepath, FamilyFile.Write(this), new UTF8Encoding(false));
         }
 
         /// <summary>Завантажує сімейство, записане SaveAs; таке саме вже завантажене — false.</summary>
