@@ -52,6 +52,27 @@ namespace SyleBex.Tests
             }
         }
 
+        [Theory]
+        [InlineData(null, "файла рецепта немає")]
+        [InlineData("huge", "файл рецепта завеликий")]
+        [InlineData("<recipe/>", "файл не читається як рецепт SyleBex (JSON)")]
+        [InlineData("null", "файл рецепта порожній")]
+        [InlineData("{\"SchemaVersion\": 2, \"FamilyName\": \"X\"}", "рецепт пошкоджений")]
+        [InlineData("{\"SchemaVersion\": 3, \"FamilyName\": \"X\"}", "рецепт не пройшов перевірку: невідома версія схеми рецепта 3")]
+        public void RefusesARecipeThatCannotBeReadOrFailsTheRules(string content, string error)
+        {
+            string folder = Support.TempDir();
+            string recipe = Path.Combine(folder, "recipe.json");
+            if (content == "huge") File.WriteAllBytes(recipe, new byte[RecipeFile.MaxBytes + 1]);
+            else if (content != null) File.WriteAllText(recipe, content);
+
+            ExecResult r = RecipeExecutor.Run(Support.NewApp(), null, recipe, folder, null, new ExecLog());
+
+            Assert.StartsWith(error, r.Error);
+            Assert.Equal(r.Error, r.Report.Error);
+            Assert.Null(r.ReportPath);
+        }
+
         [Fact]
         public void RefusesFormatOfAnotherRevitBeforeTouchingTheFolder()
         {

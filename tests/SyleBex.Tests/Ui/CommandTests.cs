@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using SyleBex.Domain.Bim.Rfa.Recipe;
 using SyleBex.RevitAddin;
 using Xunit;
 
@@ -54,21 +55,26 @@ namespace SyleBex.Tests.Ui
    
         [Theory]
         [InlineData("{}", "Сімейство не зібрано")]
-        [InlineData(null, "Сімейство зібрано")]
+        [InlineData(null, "Сімейство зібрано\n")]
+        [InlineData("overlap", "Сімейство зібрано, є зауваження\n")]
         public void BuildFromFile_BuildsIntoChosenFolder_AndSummarises(string recipeText, string instruction)
         {
-            string recipe = recipeText == null ? Support.Write(Support.Sample(), temp) : Path.Combine(temp, "broken.json");
-            if (recipeText != null) File.WriteAllText(recipe, recipeText);
+            var sample = Support.Sample();
+            // A plan line over another one makes Revit warn: built, with remarks.
+            if (recipeText == "overlap") sample.PlanSymbols[0].Segs.Add(new RecipeSeg { From = new double[] { 0, 0 }, To = new double[] { 200, 100 } });
+            string recipe = recipeText != "{}" ? Support.Write(sample, temp) : Path.Combine(temp, "broken.json");
+            if (recipeText == "{}") File.WriteAllText(recipe, recipeText);
             string output = Directory.CreateDirectory(Path.Combine(temp, "out")).FullName;
             using var answers = new DialogAnswers(DialogAnswers.File(recipe), DialogAnswers.Folder(output), DialogAnswers.Ok);
 
             // Збій збірки доходить до користувача лише діалогом, команда — Succeeded.
             Assert.Equal(Result.Succeeded, Run(new BuildFromFileCommand()));
             answers.AssertAllAnswered();
-            string[] text = Assert.Single(answers.Texts).Split('\n');
-            Assert.StartsWith(instruction, text[0]);
+            string shown = Assert.Single(answers.Texts);
+            Assert.StartsWith(instruction, shown);
+            string[] text = shown.Split('\n');
             string[] rfa = Directory.GetFiles(output, "*.rfa", SearchOption.AllDirectories);
-            Assert.Equal(recipeText == null ? 1 : 0, rfa.Length);
+            Assert.Equal(recipeText == "{}" ? 0 : 1, rfa.Length);
             if (rfa.Length == 1) Assert.Contains("Файл: " + rfa[0], text);
         }
 
