@@ -86,7 +86,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId(int id) { IntegerValue = id; }
         public ElementId(BuiltInCategory category) : this((int)category) { }
-        public ElementId(BuiltInParameter parameter) : this((int)parameter) { }
 
         public int IntegerValue { get; }
 
@@ -197,8 +196,6 @@ namespace Autodesk.Revit.DB
     public sealed class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> _items = new List<Element>();
-        public void Insert(Element element) => _items.Add(element);
-        public int Size => _items.Count;
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -264,7 +261,6 @@ namespace Autodesk.Revit.DB
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _options = options;
         public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
 
         internal void Journal(Action undo) => _undo.Add(undo);
 
@@ -338,7 +334,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; internal set; }
         public string PathName { get; internal set; } = "";
         public bool IsFamilyDocument { get; }
-        public bool IsModifiable => Active != null;
         public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate { get; }
 
         internal Transaction Active { get; set; }
@@ -405,8 +400,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Document> _items = new List<Document>();
         internal void Insert(Document d) => _items.Add(d);
         internal void Erase(Document d) => _items.Remove(d);
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<Document> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -423,8 +416,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public Element FirstElement() => _items.FirstOrDefault();
-        public IList<Element> ToElements() => _items.ToList();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

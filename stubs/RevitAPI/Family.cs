@@ -218,19 +218,13 @@ namespace Autodesk.Revit.DB
 
     public sealed class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid, DefinitionGroup group) : base(name, spec) { GUID = guid; OwnerGroup = group; }
+        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid) : base(name, spec) { GUID = guid; }
         public Guid GUID { get; }
-        public DefinitionGroup OwnerGroup { get; }
     }
 
-    public sealed class Definitions : IEnumerable<Definition>
+    public sealed class Definitions : ApiArray<Definition>
     {
-        private readonly List<Definition> _items = new List<Definition>();
-        internal void Add(Definition d) => _items.Add(d);
-        public Definition this[string name] => _items.FirstOrDefault(d => d.Name == name);
-        public int Size => _items.Count;
-        public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public Definition this[string name] => this.FirstOrDefault(d => d.Name == name);
     }
 
     public sealed class DefinitionGroup
@@ -240,26 +234,20 @@ namespace Autodesk.Revit.DB
         public Definitions Definitions { get; } = new Definitions();
     }
 
-    public sealed class DefinitionGroups : IEnumerable<DefinitionGroup>
+    public sealed class DefinitionGroups : ApiArray<DefinitionGroup>
     {
-        private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
-        internal void Add(DefinitionGroup g) => _items.Add(g);
-        public DefinitionGroup this[string name] => _items.FirstOrDefault(g => g.Name == name);
-        public int Size => _items.Count;
-        public IEnumerator<DefinitionGroup> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public DefinitionGroup this[string name] => this.FirstOrDefault(g => g.Name == name);
     }
 
     /// <summary>Файл спільних параметрів: рядки GROUP (ID, назва) і PARAM (GUID, назва, DATATYPE, …, GROUP).</summary>
     public sealed class DefinitionFile
     {
-        private DefinitionFile(string filename) { Filename = filename; }
-        public string Filename { get; }
+        private DefinitionFile() { }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
 
         internal static DefinitionFile Parse(string filename, string text)
         {
-            var file = new DefinitionFile(filename);
+            var file = new DefinitionFile();
             var byId = new Dictionary<string, DefinitionGroup>();
             bool meta = false;
             foreach (string line in text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
@@ -270,14 +258,14 @@ namespace Autodesk.Revit.DB
                 {
                     var group = new DefinitionGroup(f[2]);
                     byId[f[1]] = group;
-                    file.Groups.Add(group);
+                    file.Groups.Append(group);
                 }
                 else if (f[0] == "PARAM")
                 {
                     if (f.Length < 6 || !byId.TryGetValue(f[5], out DefinitionGroup group) || !Guid.TryParse(f[1], out Guid guid))
                         throw new RevitInvalid("файл спільних параметрів: рядок «" + line + "» не читається");
                     string spec = f[3] == "TEXT" ? "Text" : f[3] == "URL" ? "Url" : f[3];
-                    group.Definitions.Add(new ExternalDefinition(f[2], SpecTypeId.Of(spec), guid, group));
+                    group.Definitions.Append(new ExternalDefinition(f[2], SpecTypeId.Of(spec), guid));
                 }
             }
             if (!meta) throw new RevitInvalid("«" + filename + "» — не файл спільних параметрів");
@@ -337,8 +325,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyType> _items;
         internal FamilyTypeSet(List<FamilyType> items) { _items = items; }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<FamilyType> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -347,7 +333,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyParameter> _items;
         internal FamilyParameterSet(List<FamilyParameter> items) { _items = items; }
-        public int Size => _items.Count;
         public IEnumerator<FamilyParameter> GetEnumerator() => _items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

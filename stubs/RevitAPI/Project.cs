@@ -305,14 +305,9 @@ namespace Autodesk.Revit.DB
         public ConnectorSet Connectors { get; }
     }
 
-    public class ConnectorSet : IEnumerable<Connector>
+    public class ConnectorSet : ApiArray<Connector>
     {
-        private readonly List<Connector> _items;
-        internal ConnectorSet(List<Connector> items) { _items = items; }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public IEnumerator<Connector> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal ConnectorSet(IEnumerable<Connector> items) : base(items) { }
     }
 
     /// <summary>Конектор розміщеного елемента: його положення й розмір слідують за власником.</summary>
