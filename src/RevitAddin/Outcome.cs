@@ -33,8 +33,8 @@ namespace SyleBex.RevitAddin
         {
             // No report means no remark, even on a failed build; callers check Error first.
             if (r.Report == null) return false;
-            // A skipped check alone is not a remark.
-            return r.Report.Smoke.Status == "failed"
+            // A skipped check alone is not a remark; any other status than ok reads as failed, as in Smoke.
+            return (r.Report.Smoke.Status != "ok" && r.Report.Smoke.Status != "skipped")
                 || (r.Report.Smoke.Status == "ok" && r.Report.Smoke.IsConnected != true)
                 || r.Report.Warnings.Count > 0;
         }
