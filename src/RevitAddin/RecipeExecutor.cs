@@ -29,7 +29,7 @@ namespace SyleBex.RevitAddin
                 RevitVersion = app.VersionNumber,
                 RevitBuild = app.VersionBuild,
                 AddinBuild = AddinBuildOf(typeof(RecipeExecutor).Assembly),
-                BboxMethod = "Face.Triangulate(1.0)",
+                BboxMethod = ReportWriter.BboxMethod,
             };
             FamilyRecipe recipe = null;
 
@@ -488,7 +488,7 @@ namespace SyleBex.RevitAddin
                     File.WriteAllBytes(temp, spec_text);
                     app.SharedParametersFilename = temp;
                     DefinitionFile file = app.OpenSharedParameterFile() ?? throw new RecipeException("Revit не відкрив файл спільних параметрів рецепта");
-                    group = file.Groups["SyleBex"] ?? throw new RecipeException("у файлі спільних параметрів немає групи «SyleBex»");
+                    group = file.Groups[SharedParamText.GroupName] ?? throw new RecipeException("у файлі спільних параметрів немає групи «SyleBex»");
                 }
 
                 foreach (ParamSpec spec in r.Parameters)
@@ -983,12 +983,12 @@ namespace SyleBex.RevitAddin
                 return ValueTuple.Create(c.WidthMm, c.HeightMm, false);
             }
             int relation = Relation(ce, c);
-            if (relation == 1)
+            if (relation == RecipeRules.AxisAlong)
             {
                 log.Step("конектор: вісь X уздовж ширини");
                 return ValueTuple.Create(c.WidthMm, c.HeightMm, false);
             }
-            if (relation == -1)
+            if (relation == RecipeRules.AxisAcross)
             {
                 // A square opening reads the same either way, so neither a swap nor a rotation is
                 // needed. The tolerance applies to the millimetre values.
@@ -1028,7 +1028,7 @@ namespace SyleBex.RevitAddin
                     // The unswapped width and height are written only when X now runs along the
                     // width. Otherwise the rotation is rolled back, and the swapped sizes set at
                     // creation stay in place.
-                    if (Relation(ce, c) == 1)
+                    if (Relation(ce, c) == RecipeRules.AxisAlong)
                     {
                         TrySet(ce.get_Parameter(BuiltInParameter.CONNECTOR_WIDTH), Units.Mm(c.WidthMm), "CONNECTOR_WIDTH", log);
                         TrySet(ce.get_Parameter(BuiltInParameter.CONNECTOR_HEIGHT), Units.Mm(c.HeightMm), "CONNECTOR_HEIGHT", log);
@@ -1065,7 +1065,7 @@ namespace SyleBex.RevitAddin
             }
         }
 
-        /// <summary>Як локальна вісь X конектора лежить відносно заданого напрямку ширини: 1 — уздовж, -1 — поперек, інше — ні те, ні те.</summary>
+        /// <summary>Як локальна вісь X конектора лежить відносно заданого напрямку ширини: RecipeRules.AxisAlong — уздовж, AxisAcross — поперек, AxisOblique — ні те, ні те.</summary>
         private static int Relation(ConnectorElement ce, ConnectorSpec c)
         {
             Transform cs = ce.CoordinateSystem;

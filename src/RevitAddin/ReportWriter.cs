@@ -88,7 +88,7 @@ namespace SyleBex.RevitAddin
                     report.Parameters.Add(Param(doc, type, fp, fp.Definition.Name));
 
             // Прапорець «Shared» сімейства.
-            var shared = doc.OwnerFamily.get_Parameter((BuiltInParameter)(-1012834));
+            var shared = doc.OwnerFamily.get_Parameter(BuiltInParameter.FAMILY_SHARED);
             // A missing parameter counts as not shared; only the value 1 counts as shared.
             report.FamilyShared = shared != null && shared.AsInteger() == 1;
 
@@ -128,9 +128,9 @@ namespace SyleBex.RevitAddin
                 r.HeightMm = RecipeNumbers.Round(Units.ToMm(ce.Height));
                 r.XDirection = Units.Unit(ce.CoordinateSystem.BasisX);
             }
-            var fd = ce.get_Parameter((BuiltInParameter)(-1140219)); // FLOW_DIRECTION_PARAM
+            var fd = ce.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_DIRECTION_PARAM);
             if (fd != null) r.FlowDirection = ((FlowDirectionType)fd.AsInteger()).ToString();
-            var fp = ce.get_Parameter((BuiltInParameter)(-1013405)); // RBS_DUCT_FLOW_PARAM
+            var fp = ce.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM);
             // Stays null when the connector parameter is not associated with a family parameter.
             if (fp != null) r.FlowParam = fm.GetAssociatedFamilyParameter(fp)?.Definition.Name;
             return r;

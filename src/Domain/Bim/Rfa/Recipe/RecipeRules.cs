@@ -56,10 +56,10 @@ public static class RecipeRules
     {
         if (recipe == null) throw new ArgumentNullException("recipe");
         var problems = new List<string>();
-        if (recipe.SchemaVersion < 1 || recipe.SchemaVersion > 2)
+        if (recipe.SchemaVersion < 1 || recipe.SchemaVersion > RecipeSchema.Current)
         {
             problems.Add("невідома версія схеми рецепта " + recipe.SchemaVersion +
-                         " (додаток знає 1…" + 2 + ")");
+                         " (додаток знає 1…" + RecipeSchema.Current + ")");
         }
         else if (recipe.SchemaVersion < RecipeSchema.Needed(recipe))
         {
