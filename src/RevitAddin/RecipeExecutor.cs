@@ -71,8 +71,8 @@ namespace SyleBex.RevitAddin
                 }
                 // A refused report path is not fatal: stale-file cleanup skips null, and no report
                 // file is written.
-                string report_path = RecipeRules.OutputPath(folder, ReportFileName, out refusal);
-                result.ReportPath = report_path;
+                string reportPath = RecipeRules.OutputPath(folder, ReportFileName, out refusal);
+                result.ReportPath = reportPath;
 
                 // Файл, відкритий у Revit, не перезаписується: спершу закрити його в Revit.
                 foreach (Document open in app.Documents)
@@ -85,7 +85,7 @@ namespace SyleBex.RevitAddin
                     }
                 }
                 // Прибрати файли попереднього прогону.
-                foreach (string stale in new[] { rfa, report_path, Path.Combine(folder, SmokeIfcName + ".ifc") })
+                foreach (string stale in new[] { rfa, reportPath, Path.Combine(folder, SmokeIfcName + ".ifc") })
                 {
                     // Old outputs are deleted first, so a failed run cannot leave a previous
                     // family, report or IFC looking current.
@@ -471,13 +471,13 @@ namespace SyleBex.RevitAddin
             FamilyManager fm = doc.FamilyManager;
             // This is null when the recipe yields no shared-parameter lines. In that case the
             // user's shared-parameter path is never changed and group stays null.
-            byte[] spec_text = SharedParamText.FromRecipe(r).Count > 0 ? SharedParamText.Write(SharedParamText.FromRecipe(r)) : null;
+            byte[] sharedFileText = SharedParamText.FromRecipe(r).Count > 0 ? SharedParamText.Write(SharedParamText.FromRecipe(r)) : null;
             DefinitionGroup group = null;
             string saved = null;
             string temp = null;
             try
             {
-                if (spec_text != null)
+                if (sharedFileText != null)
                 {
                     // The user's shared-parameter path is kept, so the finally block can restore
                     // it even if a later step throws.
@@ -485,7 +485,7 @@ namespace SyleBex.RevitAddin
                     // A GUID in the file name keeps parallel or repeated runs from sharing one
                     // temporary file.
                     temp = Path.Combine(Path.GetTempPath(), "SyleBex-" + Guid.NewGuid().ToString("N") + ".txt");
-                    File.WriteAllBytes(temp, spec_text);
+                    File.WriteAllBytes(temp, sharedFileText);
                     app.SharedParametersFilename = temp;
                     DefinitionFile file = app.OpenSharedParameterFile() ?? throw new RecipeException("Revit не відкрив файл спільних параметрів рецепта");
                     group = file.Groups[SharedParamText.GroupName] ?? throw new RecipeException("у файлі спільних параметрів немає групи «SyleBex»");
@@ -945,12 +945,11 @@ namespace SyleBex.RevitAddin
             {
                 // For a rectangular connector whose X axis runs across the requested width
                 // direction, width and height arrive swapped, and the index is queued for rotation
-                // (Item3).
+                // (Rotate).
                 var widths = WidthAlongX(result, c, warnings, log);
-                double width = widths.Item1, height = widths.Item2;
-                TrySet(result.get_Parameter(BuiltInParameter.CONNECTOR_WIDTH), Units.Mm(width), "CONNECTOR_WIDTH", log);
-                TrySet(result.get_Parameter(BuiltInParameter.CONNECTOR_HEIGHT), Units.Mm(height), "CONNECTOR_HEIGHT", log);
-                if (widths.Item3)
+                TrySet(result.get_Parameter(BuiltInParameter.CONNECTOR_WIDTH), Units.Mm(widths.Width), "CONNECTOR_WIDTH", log);
+                TrySet(result.get_Parameter(BuiltInParameter.CONNECTOR_HEIGHT), Units.Mm(widths.Height), "CONNECTOR_HEIGHT", log);
+                if (widths.Rotate)
                 {
                     built.Rotations.Add(index);
                 }
@@ -974,19 +973,19 @@ namespace SyleBex.RevitAddin
         }
 
         /// <summary>Ширина й висота для осей конектора і чи потрібен поворот на 90°: якщо вісь X поперек ширини, вони міняються місцями.</summary>
-        private static ValueTuple<double, double, bool> WidthAlongX(ConnectorElement ce, ConnectorSpec c, List<string> warnings, ExecLog log)
+        private static (double Width, double Height, bool Rotate) WidthAlongX(ConnectorElement ce, ConnectorSpec c, List<string> warnings, ExecLog log)
         {
             if (c.WidthDir == null || c.WidthDir.Length != 3)
             {
                 // Without a three-component WidthDir, sizes are used as given and no axis check is
                 // made.
-                return ValueTuple.Create(c.WidthMm, c.HeightMm, false);
+                return (c.WidthMm, c.HeightMm, false);
             }
             int relation = Relation(ce, c);
             if (relation == RecipeRules.AxisAlong)
             {
                 log.Step("конектор: вісь X уздовж ширини");
-                return ValueTuple.Create(c.WidthMm, c.HeightMm, false);
+                return (c.WidthMm, c.HeightMm, false);
             }
             if (relation == RecipeRules.AxisAcross)
             {
@@ -995,17 +994,17 @@ namespace SyleBex.RevitAddin
                 if (Math.Abs(c.WidthMm - c.HeightMm) < 1e-9)
                 {
                     log.Step("конектор: вісь X поперек, але отвір квадратний — не повертаю");
-                    return ValueTuple.Create(c.WidthMm, c.HeightMm, false);
+                    return (c.WidthMm, c.HeightMm, false);
                 }
                 log.Step("конектор: вісь X поперек ширини — ширина й висота місцями, поворот на 90° — окремою транзакцією");
-                return ValueTuple.Create(c.HeightMm, c.WidthMm, true);
+                return (c.HeightMm, c.WidthMm, true);
             }
             // An axis that is neither along nor across the width keeps the sizes as given and is
             // only reported as a warning.
             string warning = "конектор: вісь X (" + Numbers(Units.Unit(ce.CoordinateSystem.BasisX)) + ") ні вздовж, ні поперек ширини";
             warnings.Add(warning);
             log.Step(warning);
-            return ValueTuple.Create(c.WidthMm, c.HeightMm, false);
+            return (c.WidthMm, c.HeightMm, false);
         }
 
         /// <summary>Повертає конектор на 90° навколо його осі Z окремою транзакцією й задає ширину з висотою; якщо не вдалося — попередження.</summary>
@@ -1123,12 +1122,12 @@ namespace SyleBex.RevitAddin
             }
             // Parameter.Set reports through its result whether Revit accepted the value; that
             // result is passed back to the caller.
-            bool again = p.Set(value);
-            if (!again)
+            bool accepted = p.Set(value);
+            if (!accepted)
             {
                 log.Step(name + ": Revit не прийняв значення");
             }
-            return again;
+            return accepted;
         }
 
         private static bool TrySet(Parameter p, int value, string name, ExecLog log)
@@ -1138,12 +1137,12 @@ namespace SyleBex.RevitAddin
                 log.Step(name + ": " + (p == null ? "параметра немає" : "лише для читання") + " — не змінено");
                 return false;
             }
-            bool again = p.Set(value);
-            if (!again)
+            bool accepted = p.Set(value);
+            if (!accepted)
             {
                 log.Step(name + ": Revit не прийняв значення");
             }
-            return again;
+            return accepted;
         }
 
         /// <summary>Внутрішня петля грані — та, що має найкоротший периметр; повертає її перше ребро або null, якщо петля одна.</summary>
