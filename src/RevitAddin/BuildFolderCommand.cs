@@ -87,7 +87,7 @@ namespace SyleBex.RevitAddin
             }
 
             // Один ZIP-файл на Робочому столі.
-            string zipPath = System.IO.Path.Combine(
+            string zipPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ResultZip);
             string delivery;
             try

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -55,7 +57,7 @@ namespace SyleBex.RevitAddin
         /// <summary>Текст підсумку для діалогу.</summary>
         private static string Summary(ExecResult r)
         {
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             if (r.Error != null) lines.Add(r.Error);
             if (r.RfaPath != null) lines.Add("Файл: " + r.RfaPath);
             // Smoke and warning lines need both a report and a file path. A report without a file
@@ -92,11 +94,11 @@ namespace SyleBex.RevitAddin
         /// </summary>
         internal static string PickFolder(string description)
         {
-            string fallback = System.IO.Path.Combine(
+            string fallback = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Personal), "SyleBex");
             // Only IOException is caught here. If creating the default folder fails that way, the
             // dialog still opens; other exception types propagate.
-            try { System.IO.Directory.CreateDirectory(fallback); } catch (System.IO.IOException) { }
+            try { Directory.CreateDirectory(fallback); } catch (IOException) { }
             using var dialog = new FolderBrowserDialog
             {
                 Description = description,

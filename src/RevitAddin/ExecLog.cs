@@ -23,7 +23,7 @@ namespace SyleBex.RevitAddin
             // grow. InvariantCulture keeps the digits the same in every locale.
             string line = "[" + _clock.ElapsedMilliseconds.ToString("D6", CultureInfo.InvariantCulture) + " мс] " + text;
             RfaReportLog.Add(line);
-            System.Console.Out.WriteLine("SyleBex: " + line);
+            Console.Out.WriteLine("SyleBex: " + line);
         }
     }
 }

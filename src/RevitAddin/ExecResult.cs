@@ -1,3 +1,5 @@
+using SyleBex.Domain.Bim.Rfa.Recipe;
+
 namespace SyleBex.RevitAddin
 {
     /// <summary>
@@ -10,7 +12,7 @@ namespace SyleBex.RevitAddin
         /// <summary>Шлях до самозвіту.</summary>
         public string ReportPath { get; set; }
         /// <summary>Самозвіт.</summary>
-        public SyleBex.Domain.Bim.Rfa.Recipe.RfaReport Report { get; set; }
+        public RfaReport Report { get; set; }
         /// <summary>Текст помилки.</summary>
         public string Error { get; set; }
         /// <summary>Тека результату.</summary>

@@ -1223,7 +1223,7 @@ namespace SyleBex.RevitAddin
                 // An arc passes through its Through point.
                 Curve curve = seg.Kind == "Arc"
                     ? Arc.Create(from, to, At(o, XYZ.BasisX, XYZ.BasisY, seg.Through[0], seg.Through[1]))
-                    : (Curve)Line.CreateBound(from, to);
+                    : Line.CreateBound(from, to);
                 doc.FamilyCreate.NewSymbolicCurve(curve, sketch);
             }
             log.Step("символ плану: " + type + ", сегментів " + s.Segs.Count);

@@ -15,7 +15,7 @@ namespace SyleBex.RevitAddin
         /// <summary>Спосіб семплінгу обгортки тіл: тріангуляція граней.</summary>
         public const string BboxMethod = "Face.Triangulate(1.0)";
 
-        public static void Fill(RfaReport report, Autodesk.Revit.ApplicationServices.Application app,
+        public static void Fill(RfaReport report, Application app,
             Document doc, FamilyRecipe recipe, RecipeExecutor.Built built, ExecLog log)
         {
             var fm = doc.FamilyManager;

@@ -596,7 +596,7 @@ public static class RecipeRules
     {
         // Guid(string) throws FormatException for bad text, which is caught here. Callers pass
         // non-null, since null would raise an uncaught ArgumentNullException.
-        try { return new System.Guid(s) != System.Guid.Empty; }
+        try { return new Guid(s) != Guid.Empty; }
         catch (FormatException) { return false; }
     }
     private static bool InByte(int[] rgb)

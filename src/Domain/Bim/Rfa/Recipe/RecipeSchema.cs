@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace SyleBex.Domain.Bim.Rfa.Recipe
@@ -48,12 +49,12 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
         /// These initializers run only for objects built in code. DataContractSerializer does not
         /// run them, so a member absent from the input reads back as null.
         /// </summary>
-        [DataMember(Order = 8)]  public System.Collections.Generic.List<MaterialSpec> Materials { get; set; } = new();
-        [DataMember(Order = 9)] public System.Collections.Generic.List<RecipeBody> Bodies { get; set; } = new();
-        [DataMember(Order = 10)] public System.Collections.Generic.List<ConnectorSpec> Connectors { get; set; } = new();
-        [DataMember(Order = 11)] public System.Collections.Generic.List<ParamSpec> Parameters { get; set; } = new();
-        [DataMember(Order = 12)] public System.Collections.Generic.List<TypeRow> Types { get; set; } = new();
-        [DataMember(Order = 13)] public System.Collections.Generic.List<PlanSymbol> PlanSymbols { get; set; } = new();
+        [DataMember(Order = 8)]  public List<MaterialSpec> Materials { get; set; } = new();
+        [DataMember(Order = 9)] public List<RecipeBody> Bodies { get; set; } = new();
+        [DataMember(Order = 10)] public List<ConnectorSpec> Connectors { get; set; } = new();
+        [DataMember(Order = 11)] public List<ParamSpec> Parameters { get; set; } = new();
+        [DataMember(Order = 12)] public List<TypeRow> Types { get; set; } = new();
+        [DataMember(Order = 13)] public List<PlanSymbol> PlanSymbols { get; set; } = new();
 
         /// <summary>The 3D ground truth to verify the rebuilt family against.</summary>
         [DataMember(Order = 14)] public ExpectSpec Expect { get; set; } = new();
@@ -95,7 +96,7 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
     /// <summary>Замкнена петля сегментів.</summary>
     [DataContract] public sealed class RecipeLoop
     {
-        [DataMember(Order = 1)] public System.Collections.Generic.List<RecipeSeg> Segs { get; set; } = new();
+        [DataMember(Order = 1)] public List<RecipeSeg> Segs { get; set; } = new();
     }
 
     [DataContract] public sealed class RecipeBody
@@ -104,13 +105,13 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
         [DataMember(Order = 2)] public string Name { get; set; } = "";
         [DataMember(Order = 3)] public LodSpec Lod { get; set; } = new LodSpec();
         [DataMember(Order = 4)] public WorkFrame WorkFrame { get; set; } = new WorkFrame();
-        [DataMember(Order = 5)] public System.Collections.Generic.List<RecipeLoop> Loops { get; set; } = new();
+        [DataMember(Order = 5)] public List<RecipeLoop> Loops { get; set; } = new();
         [DataMember(Order = 6)] public double Start { get; set; }
         [DataMember(Order = 7)] public double End { get; set; }
         [DataMember(Order = 8)] public double[] Axis { get; set; }
         [DataMember(Order = 9)] public double StartAngle { get; set; }
         [DataMember(Order = 10)] public double EndAngle { get; set; }
-        [DataMember(Order = 11)] public System.Collections.Generic.List<double[]> ClosedFaces { get; set; }
+        [DataMember(Order = 11)] public List<double[]> ClosedFaces { get; set; }
         [DataMember(Order = 12)] public string MaterialParam { get; set; } = "";
         [DataMember(Order = 13)] public string VisibleParam { get; set; }
     }
@@ -163,7 +164,7 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
     [DataContract] public sealed class TypeRow
     {
         [DataMember(Order = 1)] public string Name { get; set; } = "";
-        [DataMember(Order = 2)] public System.Collections.Generic.List<TypeValue> Values { get; set; } = new();
+        [DataMember(Order = 2)] public List<TypeValue> Values { get; set; } = new();
     }
 
     [DataContract] public sealed class MaterialSpec
@@ -182,7 +183,7 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
     [DataContract] public sealed class PlanSymbol
     {
         [DataMember(Order = 1)] public string View { get; set; } = "";
-        [DataMember(Order = 2)] public System.Collections.Generic.List<RecipeSeg> Segs { get; set; } = new();
+        [DataMember(Order = 2)] public List<RecipeSeg> Segs { get; set; } = new();
     }
 
     [DataContract] public sealed class BodyVolume
@@ -199,7 +200,7 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
     {
         [DataMember(Order = 1)] public double[] BboxMm { get; set; } = new double[6]; // minX,minY,minZ,maxX,maxY,maxZ
         [DataMember(Order = 2)] public double BboxTolMm { get; set; }
-        [DataMember(Order = 3)] public System.Collections.Generic.List<BodyVolume> BodyVolumesMm3 { get; set; } = new();
+        [DataMember(Order = 3)] public List<BodyVolume> BodyVolumesMm3 { get; set; } = new();
         [DataMember(Order = 4)] public double VolumeTolPct { get; set; }
         /// <summary>The entry <see cref="ConnectorSpec"/>; other connectors travel in
         /// <see cref="Connectors"/>.</summary>
@@ -214,7 +215,7 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
         [DataMember(Order = 7)] public double[] ConnectorSizeMm { get; set; } = new double[0]; // [W,H] rect / [D] round
         [DataMember(Order = 8)] public double ConnectorTolMm { get; set; }
         [DataMember(Order = 9)] public double ConnectorNormalTol { get; set; }
-        [DataMember(Order = 10)] public System.Collections.Generic.List<TypeValue> ParamValues { get; set; } = new();
+        [DataMember(Order = 10)] public List<TypeValue> ParamValues { get; set; } = new();
 
         /// <summary>
         /// This is the expected value checked against the rebuilt family. It is kept apart from
@@ -223,7 +224,7 @@ namespace SyleBex.Domain.Bim.Rfa.Recipe
         [DataMember(Order = 11)] public bool FamilyShared { get; set; } = false;
         /// <summary>Per-connector ground truth, mirroring <see cref="FamilyRecipe.Connectors"/>
         /// by index; null is not written.</summary>
-        [DataMember(Order = 12, EmitDefaultValue = false)] public System.Collections.Generic.List<ExpectConnector> Connectors { get; set; }
+        [DataMember(Order = 12, EmitDefaultValue = false)] public List<ExpectConnector> Connectors { get; set; }
     }
 
     /// <summary>Per-connector expected values for <see cref="ExpectSpec.Connectors"/>,
