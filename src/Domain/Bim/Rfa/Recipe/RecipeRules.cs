@@ -491,9 +491,8 @@ public static class RecipeRules
                 }
                 else
                 {
-                    double n;
                     // Only Length and Angle values are checked as numbers; AirFlow values are not.
-                    if ((spec.Spec == "Length" || spec.Spec == "Angle") && !RecipeNumbers.TryParse(v.Value, out n))
+                    if ((spec.Spec == "Length" || spec.Spec == "Angle") && !RecipeNumbers.TryParse(v.Value, out _))
                     {
                         problems.Add("тип «" + t.Name + "»: «" + v.Param + "» = «" + v.Value + "» — не число InvariantCulture");
                     }

@@ -58,10 +58,9 @@ public sealed class ReportBody
 public sealed class ReportConnector
 {
     [DataMember(Order = 1)] public string Shape { get; set; } = "";
-    /// <summary>
-    /// Three members with Orders 2–4 share this line.
-    /// </summary>
-    [DataMember(Order = 2)] public double WidthMm { get; set; } [DataMember(Order = 3)] public double HeightMm { get; set; } [DataMember(Order = 4)] public double DiameterMm { get; set; }
+    [DataMember(Order = 2)] public double WidthMm { get; set; }
+    [DataMember(Order = 3)] public double HeightMm { get; set; }
+    [DataMember(Order = 4)] public double DiameterMm { get; set; }
     [DataMember(Order = 5)] public double[] OriginMm { get; set; } = new double[3];
     [DataMember(Order = 6)] public double[] Direction { get; set; } = new double[3];
     [DataMember(Order = 7)] public string SystemClassification { get; set; } = "";
